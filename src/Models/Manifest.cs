@@ -31,3 +31,74 @@ public class Manifest
     [JsonPropertyName("legacyFiles")]
     public List<string> LegacyFiles { get; set; } = [];
 }
+
+/// <summary>
+/// A component whose files are installed into the NinjaTrader folder
+/// </summary>
+public class Component
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = string.Empty;
+
+    [JsonPropertyName("tier")]
+    public string Tier { get; set; } = "PRO";
+
+    [JsonPropertyName("files")]
+    public List<ComponentFile> Files { get; set; } = [];
+
+    /// <summary>
+    /// Parses the Tier string into a SubscriptionTier enum value
+    /// </summary>
+    [JsonIgnore]
+    public SubscriptionTier SubscriptionTier =>
+        Enum.TryParse<SubscriptionTier>(Tier, ignoreCase: true, out var tier) ? tier : SubscriptionTier.PRO;
+}
+
+/// <summary>
+/// A file of a component
+/// </summary>
+public class ComponentFile
+{
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = string.Empty;
+
+    /// <summary>
+    /// True for a DLL that needs a reference in NinjaTrader's Config.xml
+    /// </summary>
+    [JsonPropertyName("addToConfig")]
+    public bool AddToConfig { get; set; }
+}
+
+/// <summary>
+/// A bundle downloaded to the staging folder for the user to import by hand
+/// </summary>
+public class ManualZip
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = string.Empty;
+
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = string.Empty;
+
+    [JsonPropertyName("tier")]
+    public string Tier { get; set; } = "PRO";
+
+    /// <summary>
+    /// Parses the Tier string into a SubscriptionTier enum value
+    /// </summary>
+    [JsonIgnore]
+    public SubscriptionTier SubscriptionTier =>
+        Enum.TryParse<SubscriptionTier>(Tier, ignoreCase: true, out var tier) ? tier : SubscriptionTier.PRO;
+}

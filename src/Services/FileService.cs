@@ -23,6 +23,15 @@ public class AppUpdateFoundEventArgs : EventArgs
 }
 
 /// <summary>
+/// Why an installed component is no longer wanted
+/// </summary>
+public enum OrphanReason
+{
+    RemovedFromManifest,
+    TierDowngrade
+}
+
+/// <summary>
 /// Represents an orphaned component that needs cleanup
 /// </summary>
 public class OrphanedComponent
