@@ -70,9 +70,9 @@ public partial class App : Application
         
         // Install/Update Services
         services.AddSingleton<INinjaTraderPathService, NinjaTraderPathService>();
-        // The factory hands the shared HttpClient singleton and logger to the constructor
-        // explicitly.
-        services.AddSingleton<IManifestService>(sp => new ManifestService(sp.GetRequiredService<System.Net.Http.HttpClient>(), sp.GetRequiredService<ILoggingService>()));
+        // This factory and AppUpdateService's below hand the shared HttpClient singleton, the logger
+        // and the ServerBaseUrl setting (null keeps the service's own default) to the constructor.
+        services.AddSingleton<IManifestService>(sp => new ManifestService(sp.GetRequiredService<System.Net.Http.HttpClient>(), sp.GetRequiredService<ILoggingService>(), sp.GetRequiredService<ISettingsService>().LoadSettings().ServerBaseUrl));
         services.AddSingleton<IDownloadService, DownloadService>();
         services.AddSingleton<IConfigXmlService, ConfigXmlService>();
         services.AddSingleton<IVersionTrackingService, VersionTrackingService>();
@@ -81,7 +81,7 @@ public partial class App : Application
         
         // Background Services
         services.AddSingleton<IBackgroundUpdateService, BackgroundUpdateService>();
-        services.AddSingleton<IAppUpdateService>(sp => new AppUpdateService(sp.GetRequiredService<System.Net.Http.HttpClient>(), sp.GetRequiredService<ILoggingService>()));
+        services.AddSingleton<IAppUpdateService>(sp => new AppUpdateService(sp.GetRequiredService<System.Net.Http.HttpClient>(), sp.GetRequiredService<ILoggingService>(), sp.GetRequiredService<ISettingsService>().LoadSettings().ServerBaseUrl));
 
         // ViewModels
         services.AddTransient<MainViewModel>();

@@ -39,4 +39,10 @@ public class UserSettings
 
     [JsonPropertyName("showUpdateNotifications")]
     public bool ShowUpdateNotifications { get; set; } = true;
+
+    /// <summary>
+    /// Base URL of the update server; null keeps the services' own defaults
+    /// </summary>
+    [JsonPropertyName("serverBaseUrl")]
+    public string? ServerBaseUrl { get; set; }
 }

@@ -1,0 +1,1 @@
+@echo This is the update server stand-in's placeholder installer: it installs nothing.
