@@ -1,0 +1,1 @@
+// Placeholder for the RallaNia Trend indicator, served by the update server stand-in.

@@ -1,0 +1,1 @@
+// Placeholder for the RallaNia ATS strategy, served by the update server stand-in.
