@@ -157,7 +157,7 @@ public partial class MainViewModel : ObservableObject
             }
         }
 
-        var manifest = await _manifestService.FetchManifestAsync(cancellationToken);
+        var manifest = await _manifestService.FetchManifestAsync();
         if (manifest == null)
         {
             StatusMessage = "Could not reach the update server.";
