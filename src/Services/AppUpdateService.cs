@@ -31,7 +31,7 @@ public class AppUpdateService : IAppUpdateService
 
             _logger.Debug($"Checking for app updates at: {versionUrl}");
 
-            var response = await _httpClient.GetAsync(versionUrl, cancellationToken);
+            using var response = await _httpClient.GetAsync(versionUrl, cancellationToken);
 
             if (!response.IsSuccessStatusCode)
             {

@@ -131,6 +131,7 @@ public class CleanupService : ICleanupService
         foreach (var orphaned in orphanedComponents)
         {
             _logger.Info($"Cleaning up orphaned component: {orphaned.Id} (reason: {orphaned.Reason})");
+            var deleteFailed = false;
 
             foreach (var filePath in orphaned.Files)
             {
@@ -164,7 +165,14 @@ public class CleanupService : ICleanupService
                     var errorMsg = $"Failed to delete file {filePath}: {ex.Message}";
                     _logger.Warning(errorMsg);
                     result.Errors.Add(errorMsg);
+                    deleteFailed = true;
                 }
+            }
+
+            // Keep a component whose files are not all gone in installed.json, so the next cleanup retries it
+            if (deleteFailed)
+            {
+                continue;
             }
 
             // Remove from installed components

@@ -39,11 +39,14 @@ public class DownloadService : IDownloadService
         var fileName = Path.GetFileName(normalizedPath);
 
         _logger.Debug($"Starting download: {fileName} -> {destinationPath}");
+        // Written beside the destination and moved over it when complete, so a cut download leaves the old file
+        var partialPath = destinationPath + ".partial";
 
         for (var attempt = 1; attempt <= MaxRetries; attempt++)
         {
             FileStream? fileStream = null;
             Stream? downloadStream = null;
+            HttpResponseMessage? response = null;
 
             try
             {
@@ -54,7 +57,7 @@ public class DownloadService : IDownloadService
                 _logger.Debug($"Attempt {attempt}/{MaxRetries}: Downloading from {fileUrl}");
 
                 // Download the file - follow redirects (for manual folder downloads)
-                var response = await _httpClient.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                response = await _httpClient.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 
                 // Follow redirects manually (some endpoints redirect .exe/.zip to CDN)
                 if (response.StatusCode == System.Net.HttpStatusCode.Redirect ||
@@ -90,7 +93,7 @@ public class DownloadService : IDownloadService
                 }
 
                 downloadStream = await response.Content.ReadAsStreamAsync(cancellationToken);
-                fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, true);
+                fileStream = new FileStream(partialPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, true);
 
                 var buffer = new byte[BufferSize];
                 long totalBytesRead = 0;
@@ -108,10 +111,15 @@ public class DownloadService : IDownloadService
                     }
                 }
 
+                await fileStream.DisposeAsync();
+                fileStream = null;
+                File.Move(partialPath, destinationPath, overwrite: true);
+
                 _logger.Debug($"Download complete: {destinationPath} ({totalBytesRead} bytes)");
                 return true;
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException or IOException
+                || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
             {
                 _logger.Warning($"Download attempt {attempt}/{MaxRetries} failed for {fileName}: {ex.Message}");
 
@@ -145,6 +153,12 @@ public class DownloadService : IDownloadService
                 {
                     await downloadStream.DisposeAsync();
                     downloadStream = null;
+                }
+
+                response?.Dispose();
+                if (File.Exists(partialPath))
+                {
+                    File.Delete(partialPath);
                 }
             }
 

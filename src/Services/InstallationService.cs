@@ -244,7 +244,8 @@ public class InstallationService : IInstallationService
 
             _logger.Info($"Downloaded {result.SuccessfulFiles} of {result.TotalFiles} files");
 
-            // Update Config.xml with all DLL references
+            // Update Config.xml with the references of the DLLs that arrived
+            dllsToReference.RemoveAll(dll => !successfulFiles.Any(f => Path.GetFileName(f.Replace('\\', '/')).Equals(dll, StringComparison.OrdinalIgnoreCase)));
             if (dllsToReference.Count > 0)
             {
                 _logger.Info("Updating Config.xml with DLL references...");

@@ -71,7 +71,7 @@ public class LoggingService : ILoggingService
     {
         if (Directory.Exists(_logFolder))
         {
-            Process.Start("explorer.exe", _logFolder);
+            Process.Start("explorer.exe", _logFolder)?.Dispose();
         }
     }
 

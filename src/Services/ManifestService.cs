@@ -37,7 +37,7 @@ public class ManifestService : IManifestService
             var manifestUrl = $"{baseUrl}{filename}?v={timestamp}";
             _logger.Debug($"Fetching manifest from: {manifestUrl}");
 
-            var response = await _httpClient.GetAsync(manifestUrl, cancellationToken);
+            using var response = await _httpClient.GetAsync(manifestUrl, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync(cancellationToken);

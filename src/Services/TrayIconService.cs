@@ -96,7 +96,8 @@ public class TrayIconService : ITrayIconService, IDisposable
             var streamInfo = Application.GetResourceStream(iconUri);
             if (streamInfo is not null)
             {
-                _normalIcon = new Icon(streamInfo.Stream);
+                using var iconStream = streamInfo.Stream;
+                _normalIcon = new Icon(iconStream);
                 // Both fields hold the same instance. Dispose relies on this so the icon is not
                 // disposed twice.
                 _updateIcon = _normalIcon; // Same icon for both states

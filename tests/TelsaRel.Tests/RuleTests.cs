@@ -91,6 +91,13 @@ public class RuleTests : IDisposable
         Assert.Equal(["SharpDX.dll", "RallaNiaCore.dll"], _env.ConfigXml.GetAllReferences(_env.ConfigPath));
         Assert.Equal(["rallania-core"], new VersionTrackingService().LoadInstalledComponents().Installed.Keys);
         Assert.Single(Directory.GetFiles(_env.NinjaTraderPath, "Config.xml.backup_*"));
+
+        // A file that cannot be deleted (as one the running NinjaTrader locks) keeps its component recorded
+        Record("locked-tool", "0.9", SubscriptionTier.PRO, "/proc/version");
+        result = _env.Cleanup.CleanupOrphanedComponents(manifest, _env.NinjaTraderPath, SubscriptionTier.PRO);
+        Assert.False(result.Success);
+        Assert.Equal((0, 0), (result.ComponentsRemoved, result.CleanedComponents.Count));
+        Assert.Contains("locked-tool", new VersionTrackingService().LoadInstalledComponents().Installed.Keys);
     }
 
     [Fact]
@@ -128,20 +135,27 @@ public class RuleTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_EndsFalseAfterRetriesOn404_AndFollowsARedirect()
+    public async Task Download_EndsFalseAfterRetriesOn404AndCutBodies_KeepsTheOldFile_AndFollowsARedirect()
     {
         var missing = Path.Combine(_env.Root, "missing.cs");
         var moved = Path.Combine(_env.Root, "moved.dll");
+        var workspace = Path.Combine(_env.Root, "RallaNia.xml");
+        File.WriteAllText(workspace, "previous version");
         _env.Server.Redirects["/old/RallaNiaCore.dll"] = "/bin/Custom/RallaNiaCore.dll";
+        _env.Server.CutPaths.Add("/workspaces/RallaNia.xml");
 
         var downloaded = await _env.Download.DownloadFilesAsync(new Dictionary<string, string>
         {
             ["missing/file.cs"] = missing,
-            ["old/RallaNiaCore.dll"] = moved
+            ["old/RallaNiaCore.dll"] = moved,
+            ["workspaces/RallaNia.xml"] = workspace
         });
 
         Assert.Equal([moved], downloaded);
         Assert.Equal(3, _env.Server.RequestedPaths.Count(p => p == "/missing/file.cs"));
+        Assert.Equal(3, _env.Server.RequestedPaths.Count(p => p == "/workspaces/RallaNia.xml"));
+        Assert.Equal(["previous version"], File.ReadAllLines(workspace));
+        Assert.False(File.Exists(workspace + ".partial"));
         Assert.False(File.Exists(missing));
         Assert.Equal(File.ReadAllBytes(Path.Combine(TestEnvironment.StubsFolder, "update-server", "bin", "Custom", "RallaNiaCore.dll")), File.ReadAllBytes(moved));
     }

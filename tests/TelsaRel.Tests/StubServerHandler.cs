@@ -3,13 +3,15 @@ using System.Net;
 namespace TelsaRel.Tests;
 
 /// <summary>
-/// Serves stubs/update-server by request path, as a static file host does; Redirects answer 302.
+/// Serves stubs/update-server by request path, as a static file host does; Redirects answer 302,
+/// and the body of a CutPaths file breaks off halfway, as when the connection drops.
 /// </summary>
 public class StubServerHandler : HttpMessageHandler
 {
     public const string BaseUrl = "http://127.0.0.1:8080/";
 
     public Dictionary<string, string> Redirects { get; } = [];
+    public HashSet<string> CutPaths { get; } = [];
     public List<string> RequestedPaths { get; } = [];
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -26,8 +28,15 @@ public class StubServerHandler : HttpMessageHandler
         else if (File.Exists(file))
         {
             response.StatusCode = HttpStatusCode.OK;
-            response.Content = new ByteArrayContent(File.ReadAllBytes(file));
+            var body = File.ReadAllBytes(file);
+            response.Content = CutPaths.Contains(path) ? new StreamContent(new CutStream(body[..(body.Length / 2)])) : new ByteArrayContent(body);
         }
         return Task.FromResult(response);
+    }
+
+    private sealed class CutStream(byte[] start) : MemoryStream(start)
+    {
+        public override int Read(byte[] buffer, int offset, int count) =>
+            Position < Length ? base.Read(buffer, offset, count) : throw new IOException("The connection was reset.");
     }
 }
