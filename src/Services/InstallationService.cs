@@ -245,7 +245,7 @@ public class InstallationService : IInstallationService
             _logger.Info($"Downloaded {result.SuccessfulFiles} of {result.TotalFiles} files");
 
             // Update Config.xml with the references of the DLLs that arrived
-            dllsToReference.RemoveAll(dll => !successfulFiles.Any(f => Path.GetFileName(f.Replace('\\', '/')).Equals(dll, StringComparison.OrdinalIgnoreCase)));
+            dllsToReference.RemoveAll(dll => !filesToDownload.Any(f => Path.GetFileName(f.Key) == dll && successfulFiles.Contains(f.Value)));
             if (dllsToReference.Count > 0)
             {
                 _logger.Info("Updating Config.xml with DLL references...");
