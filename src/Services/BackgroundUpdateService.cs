@@ -1,3 +1,5 @@
+using TelsaRel.Models;
+
 namespace TelsaRel.Services;
 
 /// <summary>
@@ -17,7 +19,7 @@ public class BackgroundUpdateService : IBackgroundUpdateService, IDisposable
     private bool _isChecking;
 
     // User's subscription tier - should be set from auth token
-    private TelsaRel.Models.SubscriptionTier _currentTier = TelsaRel.Models.SubscriptionTier.PRO;
+    private SubscriptionTier _currentTier = SubscriptionTier.PRO;
 
     public event EventHandler<UpdatesFoundEventArgs>? UpdatesFound;
     public event EventHandler<AppUpdateFoundEventArgs>? AppUpdateFound;
@@ -43,7 +45,7 @@ public class BackgroundUpdateService : IBackgroundUpdateService, IDisposable
     /// <summary>
     /// Set the user's subscription tier (call this after authentication)
     /// </summary>
-    public void SetTier(TelsaRel.Models.SubscriptionTier tier)
+    public void SetTier(SubscriptionTier tier)
     {
         _currentTier = tier;
     }

@@ -24,7 +24,7 @@ public class CleanupService : ICleanupService
     public List<OrphanedComponent> GetOrphanedComponents(
         Manifest manifest,
         string ninjaTraderPath,
-        TelsaRel.Models.SubscriptionTier userTier)
+        SubscriptionTier userTier)
     {
         var orphanedComponents = new List<OrphanedComponent>();
 
@@ -101,7 +101,7 @@ public class CleanupService : ICleanupService
     public CleanupResult CleanupOrphanedComponents(
         Manifest manifest,
         string ninjaTraderPath,
-        TelsaRel.Models.SubscriptionTier userTier)
+        SubscriptionTier userTier)
     {
         var result = new CleanupResult { Success = true };
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Http;
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TelsaRel.Services;
 

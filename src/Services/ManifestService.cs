@@ -32,9 +32,8 @@ public class ManifestService : IManifestService
         try
         {
             var baseUrl = GetServerBaseUrl();
-            var filename = ManifestFileName;
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var manifestUrl = $"{baseUrl}{filename}?v={timestamp}";
+            var manifestUrl = $"{baseUrl}{ManifestFileName}?v={timestamp}";
             _logger.Debug($"Fetching manifest from: {manifestUrl}");
 
             using var response = await _httpClient.GetAsync(manifestUrl, cancellationToken);
