@@ -35,11 +35,10 @@ public class InstallationService : IInstallationService
 
     /// <summary>
     /// Check if a component tier is included for the user's subscription tier
-    /// Tier hierarchy: Core &lt; Premium &lt; ELITE
+    /// Tier hierarchy: PRO &lt; ATS
     /// Users get everything in their tier and all lower tiers:
-    /// - Core users: Core only
-    /// - Premium users: Core + Premium
-    /// - ELITE users: Core + Premium + ELITE
+    /// - PRO users: PRO only
+    /// - ATS users: PRO + ATS
     /// </summary>
     private static bool IsIncludedForTier(SubscriptionTier componentTier, SubscriptionTier userTier)
     {
@@ -124,7 +123,7 @@ public class InstallationService : IInstallationService
 
         try
         {
-            // Step 1: Clean up orphaned components and legacy files
+            // Step 1: Clean up orphaned components
             progress?.Report((0, "Checking for orphaned components..."));
             var cleanupResult = _cleanupService.CleanupOrphanedComponents(manifest, ninjaTraderPath, userTier);
             if (cleanupResult.ComponentsRemoved > 0)
@@ -133,7 +132,7 @@ public class InstallationService : IInstallationService
                 progress?.Report((2, $"Removed {cleanupResult.ComponentsRemoved} outdated component(s)..."));
             }
 
-            // Step 2: Clean up legacy JSON files
+            // Step 2: Clean up legacy files
             progress?.Report((3, "Checking for legacy files..."));
             var legacyResult = _cleanupService.CleanupLegacyFiles(manifest, ninjaTraderPath);
             if (legacyResult.FilesDeleted > 0)
@@ -151,7 +150,7 @@ public class InstallationService : IInstallationService
             _logger.Debug($"Processing {manifest.Components.Count} components...");
             foreach (var component in manifest.Components)
             {
-                // Check if included in user's tier (hierarchy: Core < Premium < ELITE)
+                // Check if included in user's tier (hierarchy: PRO < ATS)
                 if (!IsIncludedForTier(component.SubscriptionTier, userTier))
                 {
                     _logger.Debug($"Skipping {component.Name} (tier: {component.Tier}, user tier: {userTier})");
@@ -342,7 +341,7 @@ public class InstallationService : IInstallationService
             // Add zips from manifest (old-style format)
             foreach (var zip in manifest.ManualZips)
             {
-                // Check if included in user's tier (hierarchy: Core < Premium < ELITE)
+                // Check if included in user's tier (hierarchy: PRO < ATS)
                 if (!IsIncludedForTier(zip.SubscriptionTier, userTier))
                 {
                     _logger.Debug($"Skipping {zip.Name} (tier: {zip.Tier}, user tier: {userTier})");
@@ -441,7 +440,7 @@ public class InstallationService : IInstallationService
                 }
             }
 
-            // Track modern Component-based manual riders (Templates / Workspaces).
+            // Track modern Component-based manual files (Templates / Workspaces).
             foreach (var component in componentsToTrack.Distinct())
             {
                 var filePaths = component.Files

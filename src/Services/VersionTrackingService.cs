@@ -381,7 +381,7 @@ public class VersionTrackingService : IVersionTrackingService
         }
 
         // Second: detect updated components that ship templates or workspaces.
-        // These are NOT in manualZips, but carry user-visible content that must appear in sidebar badges.
+        // These are NOT in manualZips, but carry user-visible content that must be listed as updates.
         foreach (var component in manifest.Components)
         {
             if (!IsIncludedForTier(component.SubscriptionTier, userTier))
